@@ -29,9 +29,9 @@ namespace WelviLor
 
             try
             {
-                // Frame 2 skips this method and its direct caller, naming the method that called
-                // the caller; with a shallower stack it falls back to the unknown names.
-                StackFrame frame = new StackFrame(2, true);
+                // Frame 1 skips this method, naming its direct caller; with a shallower stack it
+                // falls back to the unknown names.
+                StackFrame frame = new StackFrame(1, true);
                 methodName = frame.GetMethod().Name;
                 typeName = frame.GetMethod().DeclaringType.FullName;
             }

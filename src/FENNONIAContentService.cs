@@ -33,7 +33,7 @@ namespace WelviLor
 
                 // All of the functionality for verifying record existence has been moved to a seperate component.
                 int? userDBId = null;
-                if( !UserManager.VerifyUserCredentials( logonId, password, out userDBId, connection ) )
+                if( !UserManager.VerifyUserCredentials( logonId, password, ref userDBId, connection ) )
                     return System.Guid.Empty;
                 else if( !userDBId.HasValue )
                     throw new System.ArgumentNullException( "The userDbId could not be confirmed by the logon process." );

@@ -101,13 +101,13 @@ namespace WelviLor
 
 
         /// <summary>
-        /// Leaves userDbId unchanged when the session id is unknown; the miss is only logged, so
-        /// callers must tell "not found" from a prior value themselves.
+        /// Sets userDbId to null when the session id is unknown; the miss is only logged.
         /// </summary>
         public static void GetUserDbIdFromUserServiceId(
             Guid userServiceId,
-            ref Int32? userDbId)
+            out Int32? userDbId)
         {
+            userDbId = null;
             try
             {
                 userDbId = _loggedInUsers[userServiceId].userDbId;

@@ -9,10 +9,10 @@ namespace WelviLor
     {
         /// <summary>
         /// Replaces whatever the caller passed in with a new document, so the caller must use the
-        /// document handed back through the ref argument and not any earlier instance. Returns the
+        /// document handed back through the out argument and not any earlier instance. Returns the
         /// root so callers can append their own data nodes under it.
         /// </summary>
-        internal static XmlElement FormatResponseDocument(ref XmlDocument document)
+        internal static XmlElement FormatResponseDocument(out XmlDocument document)
         {
             document = new XmlDocument();
 

@@ -26,7 +26,7 @@ namespace WelviLor.BookmarkOperations
             var bookmarks = new List<Bookmark>();
 
             XmlDocument formattedResponseDocument = null;
-            var responseDataRoot = XmlConstructor.FormatResponseDocument(ref formattedResponseDocument);
+            var responseDataRoot = XmlConstructor.FormatResponseDocument(out formattedResponseDocument);
             var clipsNode = formattedResponseDocument.CreateElement("clips");
             responseDataRoot.AppendChild(clipsNode);
 
