@@ -13,20 +13,23 @@ namespace WelviLor
         /// </summary>
         internal static SqlConnection OpenDBConnection(string connectionString)
         {
+            SqlConnection connection = new SqlConnection(connectionString);
+
             try
             {
-                SqlConnection connection = new SqlConnection(connectionString);
                 connection.Open();
 
                 return connection;
             }
             catch (InvalidOperationException ioe)
             {
+                connection.Dispose();
                 ErrorHandler.LogMessage(ioe.Message, false);
                 throw;
             }
             catch (SqlException sqle)
             {
+                connection.Dispose();
                 ErrorHandler.LogMessage(sqle.Message, false);
                 throw;
             }

@@ -95,6 +95,12 @@ namespace WelviLor
                         LogMessage(Resources.WriteToLogFileFailed + e.Message, true);
                         break;
                     }
+                    catch (UnauthorizedAccessException e)
+                    {
+                        LoggingMode = ErrorLoggingModes.Console;
+                        LogMessage(Resources.WriteToLogFileFailed + e.Message, true);
+                        break;
+                    }
                     break;
             }
         }

@@ -43,9 +43,8 @@ namespace WelviLor.KeywordOperations
                         // skipped.
                         keyword.ClipId = -1;
                         keyword.SegmentId = reader.GetInt32(2);
-                        // Unlike the segment loader, a NULL user id here throws
-                        // SqlNullValueException, which is not caught.
-                        keyword.UserId = reader.GetInt32(3);
+                        // A NULL user id becomes -1.
+                        keyword.UserId = reader.IsDBNull(3) ? -1 : reader.GetInt32(3);
                         keyword.KeywordString = reader.GetString(4);
                     }
                 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.ServiceModel;
 using System.Xml.Linq;
 using Npgsql;
@@ -319,5 +320,30 @@ public class ServiceTests
         using var reader = new StreamReader(log);
         reader.BaseStream.Position = before;
         Assert.Contains("WelviLor.ClipOperations.ClipManipulator.GetClip: ", reader.ReadToEnd());
+
+        // A log path that the service is denied to write, here a folder: the failure goes to the console and
+        // the answer is the same. A copy of the service on port 8734 is started with that path.
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var exe = Path.Combine(folder, "WelviLor.exe");
+        File.Copy(Path.Combine(Path.GetDirectoryName(log)!, "WelviLor.exe"), exe);
+        File.WriteAllText(exe + ".config", File.ReadAllText(Path.Combine(Path.GetDirectoryName(log)!, "WelviLor.exe.config"))
+            .Replace("localhost:8733", "localhost:8734").Replace("\"WelviLor.log\"", "\"" + folder + "\""));
+        using var copy = Process.Start(new ProcessStartInfo("mono", exe) { RedirectStandardOutput = true })!;
+        try
+        {
+            var deniedLogService = new ChannelFactory<IFennoniaPublicService>(new BasicHttpBinding(),
+                new EndpointAddress("http://localhost:8734/FennoniaPublicService")).CreateChannel();
+            Assert.Equal("Listening at http://localhost:8734/FennoniaPublicService", copy.StandardOutput.ReadLine());
+            var name = "user" + Unique();
+            NewUser(name, "secret");
+
+            var unknown = Parse(deniedLogService.Clip(deniedLogService.LogOn(name, "secret"), -1));
+            Assert.Equal("1", (string)unknown.Element("status")!);
+        }
+        finally
+        {
+            copy.Kill();
+            Directory.Delete(folder, true);
+        }
     }
 }
