@@ -324,9 +324,10 @@ public class ServiceTests
         // A log path that the service is denied to write, here a folder: the failure goes to the console and
         // the answer is the same. A copy of the service on port 8734 is started with that path.
         var folder = Directory.CreateTempSubdirectory().FullName;
+        var bin = Path.GetDirectoryName(log)!;
         var exe = Path.Combine(folder, "WelviLor.exe");
-        File.Copy(Path.Combine(Path.GetDirectoryName(log)!, "WelviLor.exe"), exe);
-        File.WriteAllText(exe + ".config", File.ReadAllText(Path.Combine(Path.GetDirectoryName(log)!, "WelviLor.exe.config"))
+        File.Copy(Path.Combine(bin, "WelviLor.exe"), exe);
+        File.WriteAllText(exe + ".config", File.ReadAllText(Path.Combine(bin, "WelviLor.exe.config"))
             .Replace("localhost:8733", "localhost:8734").Replace("\"WelviLor.log\"", "\"" + folder + "\""));
         using var copy = Process.Start(new ProcessStartInfo("mono", exe) { RedirectStandardOutput = true })!;
         try
