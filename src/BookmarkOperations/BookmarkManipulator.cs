@@ -20,9 +20,8 @@ namespace WelviLor.BookmarkOperations
             var command = new SqlCommand();
             SqlDataReader reader = null;
             command.CommandTimeout = 60;
-            // Despite its name this list holds loaded segments, not ids; bookmarks whose segment
-            // fails to load are dropped.
-            var segmentIds = new List<Segment>();
+            // Bookmarks whose segment fails to load are dropped.
+            var bookmarkedSegments = new List<Segment>();
             var bookmarks = new List<Bookmark>();
 
             XmlDocument formattedResponseDocument = null;
@@ -66,10 +65,10 @@ namespace WelviLor.BookmarkOperations
                 {
                     Segment s = SegmentLoader.LoadSegmentFromDatabase(bookmark.SegmentId, connection);
                     if (s != null)
-                        segmentIds.Add(s);
+                        bookmarkedSegments.Add(s);
                 }
 
-                foreach (var segment in segmentIds)
+                foreach (var segment in bookmarkedSegments)
                 {
                     Clip c = ClipLoader.LoadClipFromDatabase(segment.ParentClipId, connection);
                     if (c != null)

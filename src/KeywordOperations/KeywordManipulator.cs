@@ -32,10 +32,9 @@ namespace WelviLor.KeywordOperations
                 List<Segment> segList = new List<Segment>();
 
                 // Get a list of segment ids that match, then load them from the database.
-                List<int> clipIds = new List<int>();
-                clipIds = SearchOperations.SearchSegmentIdsByKeyword( userDbId, keywordToMatch, connection );
+                List<int> segmentIds = SearchOperations.SearchSegmentIdsByKeyword( userDbId, keywordToMatch, connection );
 
-                foreach( int segId in clipIds )
+                foreach( int segId in segmentIds )
                 {
                     // Load segments from the database.
                     Segment seg = SegmentLoader.LoadSegmentFromDatabase( segId, connection );
