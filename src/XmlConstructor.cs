@@ -153,9 +153,9 @@ namespace WelviLor
             segmentidNode.InnerText = keyword.SegmentId.ToString();
             keywordNode.AppendChild(segmentidNode);
 
-            var keyworkNode = document.CreateElement("keyword");
-            keyworkNode.InnerText = keyword.KeywordString;
-            keywordNode.AppendChild(keyworkNode);
+            var keywordStringNode = document.CreateElement("keyword");
+            keywordStringNode.InnerText = keyword.KeywordString;
+            keywordNode.AppendChild(keywordStringNode);
 
             return keywordNode;
         }

@@ -108,19 +108,19 @@ namespace WelviLor.KeywordOperations
                     {
                         while( Reader.Read() )
                         {
-                            XmlElement keyword = returnDoc.CreateElement( "keyword" );
-                            keywordList.AppendChild( keyword );
+                            XmlElement keywordNode = returnDoc.CreateElement( "keyword" );
+                            keywordList.AppendChild( keywordNode );
 
                             int keywordId = Reader.GetInt32( 0 );
-                            string sKeyword = Reader.GetString( 4 );
+                            string keywordString = Reader.GetString( 4 );
 
-                            XmlElement _keywordId = returnDoc.CreateElement( "id" );
-                            _keywordId.InnerText = keywordId.ToString();
-                            keyword.AppendChild( _keywordId );
+                            XmlElement idNode = returnDoc.CreateElement( "id" );
+                            idNode.InnerText = keywordId.ToString();
+                            keywordNode.AppendChild( idNode );
 
-                            XmlElement _keyword = returnDoc.CreateElement( "keyword" );
-                            _keyword.InnerText = sKeyword;
-                            keyword.AppendChild( _keyword );
+                            XmlElement keywordStringNode = returnDoc.CreateElement( "keyword" );
+                            keywordStringNode.InnerText = keywordString;
+                            keywordNode.AppendChild( keywordStringNode );
                         }
                     }
                 }
