@@ -39,8 +39,7 @@ namespace WelviLor
                     throw new System.ArgumentNullException( "The userDbId could not be confirmed by the logon process." );
 
                 // Save the user id and login in service memory.
-                int validUserDbId = userDBId.Value;
-                userServiceId = UserManager.RegisterUserLogin( logonId, validUserDbId );
+                userServiceId = UserManager.RegisterUserLogin( logonId, userDBId.Value );
             }
             catch( Exception ex )
             {
@@ -535,7 +534,7 @@ namespace WelviLor
                     {
                         connection = DBConnectionHandler.OpenDBConnection( GetDBConnectionString() );
 
-                        returnValue = WelviLor.MapOperations.MapManipulator.SaveUsersMap( userDBId.Value, map,
+                        returnValue = MapManipulator.SaveUsersMap( userDBId.Value, map,
                             connection );
                     }
                 }
@@ -573,7 +572,7 @@ namespace WelviLor
                     {
                         connection = DBConnectionHandler.OpenDBConnection( GetDBConnectionString() );
 
-                        returnValue = WelviLor.MapOperations.MapManipulator.GetUsersMap( userDBId.Value,
+                        returnValue = MapManipulator.GetUsersMap( userDBId.Value,
                             connection );
                     }
                 }

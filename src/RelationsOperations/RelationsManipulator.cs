@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using WelviLor.ClipOperations;
+using WelviLor.KeywordOperations;
 using System.Xml;
 using System.Data.SqlClient;
 using System.Data;
@@ -167,13 +168,13 @@ namespace WelviLor.RelationsOperations
                         XmlElement segmentKeywordsNode = doc.CreateElement("keywords");
                         segmentNode.AppendChild(segmentKeywordsNode);
 
-                        List<WelviLor.KeywordOperations.Keyword> keywordsForSegment =
-                            WelviLor.KeywordOperations.KeywordLoader.LoadKeywordsForSegmentFromDatabase(
+                        List<Keyword> keywordsForSegment =
+                            KeywordLoader.LoadKeywordsForSegmentFromDatabase(
                             segment.Id, connection);
 
                         if (keywordsForSegment != null)
                         {
-                            foreach (WelviLor.KeywordOperations.Keyword currentKeyword in keywordsForSegment)
+                            foreach (Keyword currentKeyword in keywordsForSegment)
                             {
                                 XmlConstructor.AddKeywordNodeToSegment(doc, currentKeyword,
                                     segmentKeywordsNode);
