@@ -8,9 +8,9 @@ namespace WelviLor
     public class XmlConstructor
     {
         /// <summary>
-        /// Replaces whatever the caller passed in with a new document, so the caller must use the
-        /// document handed back through the out argument and not any earlier instance. Returns the
-        /// root so callers can append their own data nodes under it.
+        /// Creates a new document and hands it back through the out argument, so the caller must use
+        /// that document and not any earlier instance. Returns the root so callers can append their
+        /// own data nodes under it.
         /// </summary>
         internal static XmlElement FormatResponseDocument(out XmlDocument document)
         {
